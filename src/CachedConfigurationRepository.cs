@@ -89,9 +89,7 @@ namespace FendaVia.Em2s
 		public IEntityBase[] Get(ObjectCriteria criteria)
 		{
 			var entities = inMemoryObjectRepositoryCache.Find(criteria, fromAutoConfiguration, user);
-			// Called without a null check, so it relies on the provider being registered even
-			// though it is resolved with TryGetService.
-			entityAdditionalInformationProvider.CompleteAdditionalInformation((IConfigurationRepository)this, criteria, entities);
+			entityAdditionalInformationProvider?.CompleteAdditionalInformation((IConfigurationRepository)this, criteria, entities);
 
 			return entities;
 		}

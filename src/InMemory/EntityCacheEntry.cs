@@ -23,21 +23,21 @@ internal record EntityCacheEntry(IEntityBase Entity, ConfigurationUser User)
     }
 
     /// <summary>
-    /// Precedence: undefined caller gets the shared entity; a user-owned entry is visible only to
-    /// its owner; then the user's override, then the user's removal, then the shared entity.
+    /// Precedence: a user-owned entry is visible only to its owner; undefined caller gets the
+    /// shared entity; then the user's override, then the user's removal, then the shared entity.
     /// </summary>
     public IEntityBase? EntityForUser(ConfigurationUser user, bool fromAutoConfiguration = false, HashSet<Guid>? entitiesIds = null)
     {
         user ??= ConfigurationUser.Undefined;
 
-        if(user.IsDefined is false)
-        {
-            return Entity;
-        }
-
         if(User.IsDefined)
         {
             return User.UserId == user.UserId ? Entity : null;
+        }
+
+        if(user.IsDefined is false)
+        {
+            return Entity;
         }
 
         if(HasUserUpdate(user))

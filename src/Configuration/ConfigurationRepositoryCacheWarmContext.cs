@@ -1,0 +1,4 @@
+namespace FendaVia.Em2s.Configuration
+{
+    public record ConfigurationRepositoryCacheWarmContext(ConfigurationVersion Version, ConfigurationUser User);
+}

@@ -1,0 +1,7 @@
+namespace FendaVia.Em2s.Configuration
+{
+    public interface IEntityCreationContextFactory
+    {
+        EntityCreationContext CreateContext(IEntityBase entity);
+    }
+}

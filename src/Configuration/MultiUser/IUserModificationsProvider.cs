@@ -1,0 +1,7 @@
+namespace FendaVia.Em2s.Configuration.MultiUser
+{
+    public interface IUserModificationsProvider
+    {
+        UserModification GetUserModifications(string userId);
+    }
+}

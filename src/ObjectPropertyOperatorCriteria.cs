@@ -1,0 +1,8 @@
+namespace FendaVia.Em2s
+{
+	public enum ObjectPropertyOperatorCriteria
+	{
+		Equal,
+		Contains
+	}
+}
