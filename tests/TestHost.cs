@@ -50,11 +50,16 @@ namespace FendaVia.Em2s.Tests
 		/// </summary>
 		public IConfigurationRepository Open(string userId = null, ConfigurationVersion version = null)
 		{
+			SignIn(userId);
+			return Get<IConfigurationRepositoriesFactory>().CreateConfigurationRepository(version ?? FirstVersion);
+		}
+
+		public void SignIn(string userId)
+		{
 			Get<IHttpContextAccessor>().HttpContext = userId is null ? null : new DefaultHttpContext
 			{
 				User = new ClaimsPrincipal(new ClaimsIdentity([new Claim(ClaimTypes.NameIdentifier, userId)], "test"))
 			};
-			return Get<IConfigurationRepositoriesFactory>().CreateConfigurationRepository(version ?? FirstVersion);
 		}
 
 		/// <summary>
