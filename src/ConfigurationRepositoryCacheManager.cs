@@ -152,9 +152,7 @@ namespace FendaVia.Em2s
 		{
 			ObjectDisposedException.ThrowIf(disposed, this);
 
-			// Any defined user takes the user key here, unlike UseUserCache, which also requires
-			// AccessConfigurationInEdition.
-			var cachedUserVersion = user?.IsDefined ?? false;
+			var cachedUserVersion = UseUserCache(previousVersion, user);
 			var cachedKey = cachedUserVersion ? $"{previousVersion.Id}_{user.UserId}" : (object)previousVersion.Id;
 			// Get throws if the source key is absent or has expired, so the previous version must
 			// still be resident.
