@@ -77,9 +77,10 @@ namespace FendaVia.Em2s.Tests
 				return (Station)repository.Get(criteria).Single();
 			}
 
-			Assert.Null(Station1(new ObjectCriteria()).ParentReference.Name);
+			var parent = Station1(new ObjectCriteria { IncludeEntityReferenceAdditionalInformation = true }).ParentReference;
+			Assert.Equal(("Line", null), (parent.EntityReferenceAdditionalInformation?.EntityType, parent.Name));
 
-			var parent = Station1(new ObjectCriteria
+			parent = Station1(new ObjectCriteria
 			{
 				IncludeEntityReferencesName = true,
 				IncludeEntityReferencesDescription = true,

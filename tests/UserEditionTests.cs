@@ -84,6 +84,22 @@ namespace FendaVia.Em2s.Tests
 		[Theory]
 		[InlineData(false)]
 		[InlineData(true)]
+		public void VersionUpdate_KeepsTheChangeOfAUserInEdition(bool sharedCache)
+		{
+			using var host = new TestHost(sharedCache);
+			using (var alice = host.Open("alice"))
+				Rename(alice, host.Line1.Id, "Alice's line");
+
+			using (var version = host.Open())
+				Rename(version, host.Line1.Id, "Version's line");
+
+			using var reopened = host.Open("alice");
+			Assert.Equal("Alice's line", reopened.Get(host.Line1.Id).Name);
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
 		public void Conflicted_GivesTheUsersVersionsOfEntitiesTheVersionChangedSince(bool sharedCache)
 		{
 			using var host = new TestHost(sharedCache);

@@ -88,10 +88,10 @@ internal static class EntityCacheHelper
     private static void EnrichEntityReferenceInstances(ObjectCriteria? criteria, IEntityBase entity, Func<IEntityBase, IEnumerable<IEntityReference>?> referenceGetter)
     {
         // A null criteria fills in every reference detail; when criteria asks for none of name,
-        // description, mnemonic or owner path, nothing is filled in, even if additional
-        // information was requested.
+        // description, mnemonic, owner path or additional information, nothing is filled in.
         if (criteria is not null && criteria.IncludeEntityReferencesName is false && criteria.IncludeEntityReferencesDescription is false
-            && criteria.IncludeEntityReferencesMnemonic is false && criteria.IncludeEntityReferencesOwnerPath is false)
+            && criteria.IncludeEntityReferencesMnemonic is false && criteria.IncludeEntityReferencesOwnerPath is false
+            && criteria.IncludeEntityReferenceAdditionalInformation is false)
         {
             return;
         }

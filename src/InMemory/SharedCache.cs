@@ -126,9 +126,9 @@ namespace FendaVia.Em2s.InMemory
             }
             else
             {
-                // A shared update replaces the whole entry. Any user overlays held on the old
-                // entry are dropped with it.
-                this.cachedEntityEntries[entity.Id] = new EntityCacheEntry(entity, ConfigurationUser.Undefined);
+                // A shared update replaces the entry's entity and keeps the user overlays held on
+                // it.
+                existingEntityEntry.SetEntity(entity);
             }
 
             // The reference index is rebuilt from the new entity state, so references that were
