@@ -28,16 +28,12 @@ namespace FendaVia.Em2s
 		}
 
 		/// <summary>
-		/// The value at the property's path; with collection, the collection the path runs through.
+		/// The value of the property the path starts with: the reference of a reference path; with
+		/// collection, the collection an item path runs through.
 		/// </summary>
 		public static object GetPropertyValue(EntityReferenceProperty property, object entity, bool collection = false)
 		{
-			var value = property.Property.GetValue(entity);
-			var index = property.Path.IndexOf('[');
-			if (collection || index < 0)
-				return value;
-
-			return ((IEntityCollection)value).Collection[int.Parse(property.Path[(index + 1)..^1])];
+			return property.Property.GetValue(entity);
 		}
 	}
 }
