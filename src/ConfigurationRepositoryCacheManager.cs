@@ -178,6 +178,7 @@ namespace FendaVia.Em2s
 				// Cached the update content still belonging to the user
 				var updateUserRepo = ObjectRepositoryCacheFactory.Create(PhysicalConfigurationRepositoryFactory, newVersion, entities.DeepCloneByPreservingReferences());
 				SetObjectRepositoryCache($"{newVersion.Id}_{user.UserId}", updateUserRepo);
+				userCacheKeys.GetOrAdd(newVersion.Id, _ => new List<string>()).Add($"{newVersion.Id}_{user.UserId}");
 
 				Logger.LogDebug("Cache for version {VersionId} of user {UserId} transferred to {NewVersionId}", previousVersion.Id, user.UserId, newVersion.Id);
 			}

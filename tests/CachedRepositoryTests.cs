@@ -100,11 +100,11 @@ namespace FendaVia.Em2s.Tests
 			using var host = new TestHost(sharedCache);
 			using var repository = host.Open();
 			var added = new Station { Id = Guid.NewGuid(), Name = "Station 3", Mnemonic = "S3", Parent = host.Line1 };
-			var station1 = ((Station)repository.Get(host.Station1.Id)).DeepCloneByPreservingReferences();
-			station1.Description = "applied";
+			var station2 = ((Station)repository.Get(host.Station2.Id)).DeepCloneByPreservingReferences();
+			station2.Description = "applied";
 
 			repository.Add(added);
-			repository.ApplyCurrentValues(station1);
+			repository.ApplyCurrentValues(station2);
 			repository.Delete((EntityBase)repository.Get(host.Line2.Id));
 			repository.SaveChanges(new ConfigurationRepositorySaveChangesOptions());
 			Rename(repository, host.Line1.Id, "Line 1 renamed");
@@ -112,7 +112,7 @@ namespace FendaVia.Em2s.Tests
 			string[] expected = ["Line 1 renamed", "Plant", "Station 1", "Station 2", "Station 3"];
 			Assert.Equal(expected, Names(host.Stored()));
 			Assert.Equal(expected, Names(repository));
-			Assert.Equal("applied", repository.Get(host.Station1.Id).Description);
+			Assert.Equal("applied", repository.Get(host.Station2.Id).Description);
 			Assert.Null(repository.Get(host.Station2.Id).ParentId);
 			Assert.Equal([host.Line1.Id], ((Plant)repository.Get(host.Plant.Id)).Lines.Select(l => l.Id));
 			Assert.Equal(["Station 1", "Station 3"], Names(repository.Get(new ObjectCriteria { ReferenceId = host.Line1.Id })));

@@ -44,8 +44,12 @@ namespace FendaVia.Em2s.Tests
 			using (var third = host.Open(null, ThirdVersion))
 				Assert.Equal(5, third.Get(new ObjectCriteria()).Length);
 			Assert.True(manager.Warm(new ConfigurationRepositoryCacheWarmContext(SecondVersion, Alice)).FromCache);
-			using var alice = host.Open("alice", SecondVersion);
-			Assert.Equal("Alice's line", alice.Get(host.Line1.Id).Name);
+			using (var alice = host.Open("alice", SecondVersion))
+				Assert.Equal("Alice's line", alice.Get(host.Line1.Id).Name);
+
+			manager.DisposeVersionCache(SecondVersion.Id);
+			using var reopened = host.Open("alice", SecondVersion);
+			Assert.Empty(Names(reopened));
 		}
 
 		[Theory]

@@ -274,6 +274,8 @@ internal sealed partial class InMemoryObjectRepositoryCache : IObjectRepositoryC
         }
         else
         {
+            RemoveReferenceInCache(entity.Id, currentReference);
+            AddReferenceToCache(entity.Id, reference);
             if (reference.Reference.Instance is null && cachedEntities.TryGetValue(reference.Reference.Id.Value, out IEntityBase? referenceEntity))
             {
                 reference.Reference.Instance = referenceEntity;
