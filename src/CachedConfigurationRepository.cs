@@ -95,8 +95,9 @@ namespace FendaVia.Em2s
 		}
 		public void SaveChanges(ConfigurationRepositorySaveChangesOptions options)
 		{
-			// A fresh options object carries only Context and Progress; handlers already attached
-			// by the caller are not kept, and only the cache updates below are subscribed.
+			// A fresh options object carries Context and Progress; the caller's handlers hear each
+			// change after the cache updates below.
+			var callerOptions = options;
 			options = new ConfigurationRepositorySaveChangesOptions
 			{
 				Context = options.Context,
@@ -113,6 +114,10 @@ namespace FendaVia.Em2s
 
 			options.EntityUpdated += (_, e) => this.inMemoryObjectRepositoryCache.Update(
 				new CacheUpdateOptions().WithUpdatedEntities([e]), user);
+
+			options.EntityAdded += callerOptions.OnEntityAdded;
+			options.EntityDeleted += callerOptions.OnEntityDeleted;
+			options.EntityUpdated += callerOptions.OnEntityUpdated;
 
 			physicalConfigurationRepository.SaveChanges(options);
 		}

@@ -19,7 +19,7 @@ namespace FendaVia.Em2s
 		/// Tracks the user keys created per version so they can be removed together with, or moved
 		/// off, that version.
 		/// </summary>
-		private readonly ConcurrentDictionary<int, List<string>> userCacheKeys = new();
+		private readonly ConcurrentDictionary<int, ConcurrentDictionary<string, bool>> userCacheKeys = new();
 		/// <summary>
 		/// Separate from the global lock so loading a user part never waits on loading another
 		/// version's shared part.
@@ -138,9 +138,9 @@ namespace FendaVia.Em2s
 			// Removing the shared part alone would leave user parts of the version alive until
 			// expiry.
 			ObjectRepositoryCaches.Remove(versionId);
-			if (userCacheKeys.TryGetValue(versionId, out List<string> userVersionKeys))
+			if (userCacheKeys.TryGetValue(versionId, out ConcurrentDictionary<string, bool> userVersionKeys))
 			{
-				foreach (var key in userVersionKeys)
+				foreach (var key in userVersionKeys.Keys)
 					ObjectRepositoryCaches.Remove(key);
 
 				userCacheKeys.Remove(versionId, out var _);
@@ -178,15 +178,15 @@ namespace FendaVia.Em2s
 				// Cached the update content still belonging to the user
 				var updateUserRepo = ObjectRepositoryCacheFactory.Create(PhysicalConfigurationRepositoryFactory, newVersion, entities.DeepCloneByPreservingReferences());
 				SetObjectRepositoryCache($"{newVersion.Id}_{user.UserId}", updateUserRepo);
-				userCacheKeys.GetOrAdd(newVersion.Id, _ => new List<string>()).Add($"{newVersion.Id}_{user.UserId}");
+				userCacheKeys.GetOrAdd(newVersion.Id, _ => new ConcurrentDictionary<string, bool>())[$"{newVersion.Id}_{user.UserId}"] = true;
 
 				Logger.LogDebug("Cache for version {VersionId} of user {UserId} transferred to {NewVersionId}", previousVersion.Id, user.UserId, newVersion.Id);
 			}
 
 			// Remove the user caches of the previous version
-			if (userCacheKeys.TryGetValue(previousVersion.Id, out List<string> userVersionKeys))
+			if (userCacheKeys.TryGetValue(previousVersion.Id, out ConcurrentDictionary<string, bool> userVersionKeys))
 			{
-				foreach (var key in userVersionKeys)
+				foreach (var key in userVersionKeys.Keys)
 					ObjectRepositoryCaches.Remove(key);
 
 				userCacheKeys.Remove(previousVersion.Id, out var _);
@@ -382,13 +382,13 @@ namespace FendaVia.Em2s
 			IsLoaded = true;
 			// Registers the key so the user part is removed when the version is disposed or
 			// transferred.
-			userCacheKeys.GetOrAdd(context.Version.Id, _ => new List<string>()).Add(userCachedPartKey);
+			userCacheKeys.GetOrAdd(context.Version.Id, _ => new ConcurrentDictionary<string, bool>())[userCachedPartKey] = true;
 			chrono.Stop();
 
 			Logger.LogInformation("Cache for version {VersionId} of user {UserId} loaded in {DurationInMs} ms. Total entities loaded: {TotalEntities}",
-				context.Version.Id, context.User.UserId, chrono.ElapsedMilliseconds, entities.Length);
+				context.Version.Id, context.User.UserId, chrono.ElapsedMilliseconds, clonedEntities.Length);
 
-			return new LoadVersionResult(versionCache, entities, chrono.Elapsed);
+			return new LoadVersionResult(versionCache, clonedEntities, chrono.Elapsed);
 		}
 		protected class LoadVersionResult
 		{

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using FendaVia.Em2s.Configuration;
+using FendaVia.Em2s.Entities;
 using Xunit;
 using static FendaVia.Em2s.Tests.TestHost;
 
@@ -106,8 +107,15 @@ namespace FendaVia.Em2s.Tests
 			repository.Add(added);
 			repository.ApplyCurrentValues(station2);
 			repository.Delete((EntityBase)repository.Get(host.Line2.Id));
-			repository.SaveChanges(new ConfigurationRepositorySaveChangesOptions());
+			var options = new ConfigurationRepositorySaveChangesOptions();
+			var saved = new List<string>();
+			options.EntityAdded += (_, e) => saved.Add($"added {e.Name}");
+			options.EntityUpdated += (_, e) => saved.Add($"updated {e.Name}");
+			options.EntityDeleted += (_, e) => saved.Add($"deleted {e.Name}");
+			repository.SaveChanges(options);
 			Rename(repository, host.Line1.Id, "Line 1 renamed");
+
+			Assert.Equal(["added Station 3", "updated Station 2", "deleted Line 2"], saved);
 
 			string[] expected = ["Line 1 renamed", "Plant", "Station 1", "Station 2", "Station 3"];
 			Assert.Equal(expected, Names(host.Stored()));
@@ -123,6 +131,34 @@ namespace FendaVia.Em2s.Tests
 			repository.SaveChanges(new ConfigurationRepositorySaveChangesOptions());
 			Assert.Empty(host.Stored());
 			Assert.Empty(Names(repository));
+		}
+
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void Write_KeepsTheReferenceIndexWhenAReferenceIsRetargetedClearedAndSetAgain(bool sharedCache)
+		{
+			using var host = new TestHost(sharedCache);
+			using var repository = host.Open();
+			var station4 = new Station { Id = Guid.NewGuid(), Name = "Station 4", Parent = host.Line2 };
+			void Feed(Guid? feederId, params IEntityBase[] added)
+			{
+				var station2 = ((Station)repository.Get(host.Station2.Id)).DeepCloneByPreservingReferences();
+				station2.FeederReference = new EntityReference { Id = feederId };
+				repository.Update(station2);
+				foreach (var entity in added)
+					repository.Add(entity);
+				repository.SaveChanges(new ConfigurationRepositorySaveChangesOptions());
+			}
+
+			Feed(station4.Id, station4);
+			Assert.Equal(["Station 2"], Names(repository.Get(new ObjectCriteria { ReferenceId = station4.Id })));
+			Feed(null);
+			Feed(host.Station1.Id);
+			Rename(repository, host.Station2.Id, "Station 2 renamed");
+
+			Assert.Equal(["Station 2 renamed"], Names(repository.Get(new ObjectCriteria { ReferenceId = host.Station1.Id })));
+			Assert.Empty(repository.Get(new ObjectCriteria { ReferenceId = station4.Id }));
 		}
 
 		[Theory]

@@ -10,7 +10,7 @@ namespace FendaVia.Em2s.InMemory;
 /// </summary>
 internal record EntityCacheEntry(IEntityBase Entity, ConfigurationUser User)
 {
-    private readonly List<string> removedByUsers = [];
+    private readonly ConcurrentDictionary<string, bool> removedByUsers = [];
     private readonly ConcurrentDictionary<string, IEntityBase> userUpdates = [];
     private IEntityBase entity = Entity;
 
@@ -77,12 +77,12 @@ internal record EntityCacheEntry(IEntityBase Entity, ConfigurationUser User)
         ValidationHelper.IsTrue<ArgumentException>(user.IsDefined);
 
         _ = userUpdates.TryRemove(user.UserId, out _);
-        removedByUsers.Add(user.UserId);
+        removedByUsers[user.UserId] = true;
     }
 
     public void RemoveUserModifications(string userId)
     {
-        _ = removedByUsers.Remove(userId);
+        _ = removedByUsers.TryRemove(userId, out _);
         _ = userUpdates.TryRemove(userId, out _);
     }
 
@@ -110,6 +110,6 @@ internal record EntityCacheEntry(IEntityBase Entity, ConfigurationUser User)
 
     private bool IsRemovedForUser(ConfigurationUser user)
     {
-        return removedByUsers.Contains(user.UserId);
+        return removedByUsers.ContainsKey(user.UserId);
     }
 }

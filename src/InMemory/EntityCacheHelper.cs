@@ -96,7 +96,7 @@ internal static class EntityCacheHelper
             return;
         }
 
-        var entityReferences = from r in referenceGetter(entity)
+        var entityReferences = from r in referenceGetter(entity) ?? Array.Empty<IEntityReference>()
                                where r.Instance is not null
                                select r;
 
@@ -107,27 +107,27 @@ internal static class EntityCacheHelper
             var er = (EntityReference)entityReference;
             var referencedEntity = er.Instance!;
 
-            if (criteria!.IncludeEntityReferencesName)
+            if (criteria?.IncludeEntityReferencesName ?? true)
             {
                 er.Name = referencedEntity.Name;
             }
 
-            if (criteria.IncludeEntityReferencesDescription)
+            if (criteria?.IncludeEntityReferencesDescription ?? true)
             {
                 er.Description = referencedEntity.Description;
             }
 
-            if (criteria.IncludeEntityReferencesMnemonic)
+            if (criteria?.IncludeEntityReferencesMnemonic ?? true)
             {
                 er.Mnemonic = referencedEntity.Mnemonic;
             }
 
-            if (criteria.IncludeEntityReferencesOwnerPath)
+            if (criteria?.IncludeEntityReferencesOwnerPath ?? true)
             {
                 er.OwnerPath = GetOwnerPath(referencedEntity);
             }
 
-            if (criteria.IncludeEntityReferenceAdditionalInformation)
+            if (criteria?.IncludeEntityReferenceAdditionalInformation ?? true)
             {
                 er.EntityReferenceAdditionalInformation = EntityReferenceAdditionalInformation.BuildAdditionalInformation(referencedEntity);
             }

@@ -250,10 +250,11 @@ internal sealed partial class InMemoryObjectRepositoryCache : IObjectRepositoryC
         if (reference.Reference?.Id is null)
         {
             RemoveDependencyInCache(currentReference.Reference.Id.Value, entity.Id);
-            // Mutates the indexed reference object in place, so it stays in the list with a null
-            // id.
+            // Clears the indexed reference object in place and drops its record, so setting the
+            // reference again adds a single record for the path.
             currentReference.Reference.Id = null;
             currentReference.Reference.Instance = null;
+            RemoveReferenceInCache(entity.Id, currentReference);
 
             if (reference is { Reference: not null })
             {
@@ -267,8 +268,8 @@ internal sealed partial class InMemoryObjectRepositoryCache : IObjectRepositoryC
         {
             RemoveDependencyInCache(currentReference.Reference.Id.Value, entity.Id);
             AddDependencyToCache(reference.Reference.Id.Value, entity.Id);
-            // The new target must be cached, because the indexer throws otherwise.
-            reference.Reference.Instance = cachedEntities[reference.Reference.Id.Value];
+            // A target that is not cached yet leaves the instance unresolved.
+            reference.Reference.Instance = cachedEntities.GetValueOrDefault(reference.Reference.Id.Value);
             RemoveReferenceInCache(entity.Id, currentReference);
             AddReferenceToCache(entity.Id, reference);
         }

@@ -319,7 +319,7 @@ namespace FendaVia.Em2s.InMemory
                 EntityReferencePropertiesEntry referencePropertiesEntry;
                 if (!this.cacheEntityReferenceProperties.TryGetValue(entity.Id, out referencePropertiesEntry))
                 {
-                    this.cacheEntityReferenceProperties[entity.Id] = referencePropertiesEntry = new EntityReferencePropertiesEntry();
+                    referencePropertiesEntry = this.cacheEntityReferenceProperties.GetOrAdd(entity.Id, new EntityReferencePropertiesEntry());
                 }
 
                 referencePropertiesEntry.AddProperty(propertyReference, user);
@@ -329,7 +329,7 @@ namespace FendaVia.Em2s.InMemory
                 {
                     // The entry is keyed by the referenced id, and it may be created before the
                     // target entity itself is cached.
-                    this.cacheEntityDependencies[propertyReference.Reference.Id.Value] = dependenciesEntry = new EntityDependenciesEntry();
+                    dependenciesEntry = this.cacheEntityDependencies.GetOrAdd(propertyReference.Reference.Id.Value, new EntityDependenciesEntry());
                 }
 
                 dependenciesEntry.AddDependentEntity(entity.Id, user);
