@@ -23,11 +23,9 @@ namespace FendaVia.Em2s.InMemory
         /// </summary>
         public SharedCache(IReadOnlyCollection<IEntityBase> entities)
         {
-            this.cachedEntityEntries = new ConcurrentDictionary<Guid, EntityCacheEntry>();
             this.cacheEntityDependencies = new ConcurrentDictionary<Guid, EntityDependenciesEntry>();
             this.cacheEntityReferenceProperties = new ConcurrentDictionary<Guid, EntityReferencePropertiesEntry>();
 
-            this.cachedEntityEntries = new ConcurrentDictionary<Guid, EntityCacheEntry>();
             this.cachedEntityEntries = new ConcurrentDictionary<Guid, EntityCacheEntry>(
                 entities.ToDictionary(
                     (e) => e.Id,
