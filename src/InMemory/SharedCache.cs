@@ -61,7 +61,7 @@ namespace FendaVia.Em2s.InMemory
         /// </summary>
         public IEnumerable<IEntityBase> GetEntities(bool fromAutoConfiguration, ConfigurationUser user, HashSet<Guid> entitiesIds = null)
         {
-            return this.cachedEntityEntries.Values.Select((en) => en.EntityForUser(user, fromAutoConfiguration, entitiesIds)).Where((en) => en != null).Select((en) => en);
+            return this.cachedEntityEntries.Values.Select((en) => en.EntityForUser(user, fromAutoConfiguration, entitiesIds)).Where((en) => en != null);
         }
 
         /// <summary>
@@ -72,7 +72,6 @@ namespace FendaVia.Em2s.InMemory
         public void RemoveEntity(IEntityBase entity, ConfigurationUser user)
         {
             EntityCacheEntry existingEntityEntry;
-            EntityCacheEntry removedEntityEntry;
 
             if (user.IsDefined)
             {
@@ -80,7 +79,7 @@ namespace FendaVia.Em2s.InMemory
                 {
                     if (existingEntityEntry.User.UserId == user.UserId)
                     {
-                        this.cachedEntityEntries.TryRemove(entity.Id, out removedEntityEntry);
+                        this.cachedEntityEntries.TryRemove(entity.Id, out _);
                     }
                     else
                     {
@@ -90,7 +89,7 @@ namespace FendaVia.Em2s.InMemory
             }
             else
             {
-                this.cachedEntityEntries.TryRemove(entity.Id, out removedEntityEntry);
+                this.cachedEntityEntries.TryRemove(entity.Id, out _);
             }
 
             // This must run before the reference index is deleted, because it reads the dependents
