@@ -195,34 +195,34 @@ namespace FendaVia.Em2s.InMemory
         /// </summary>
         public void CopyUserModificationsFromOtherCache(SharedCache otherSharedCache)
         {
-            foreach (var t in otherSharedCache.cachedEntityEntries.Join(
+            foreach (var pair in otherSharedCache.cachedEntityEntries.Join(
                          this.cachedEntityEntries,
                          other => other.Key,
                          current => current.Key,
-                         (other, current) => (other.Value, current.Value)
+                         (other, current) => (Other: other.Value, Current: current.Value)
                      ))
             {
-                t.Item2.CopyUserModificationsFromOtherCache(t.Item1);
+                pair.Current.CopyUserModificationsFromOtherCache(pair.Other);
             }
 
-            foreach (var t in otherSharedCache.cacheEntityDependencies.Join(
+            foreach (var pair in otherSharedCache.cacheEntityDependencies.Join(
                          this.cacheEntityDependencies,
                          other => other.Key,
                          current => current.Key,
-                         (other, current) => (other.Value, current.Value)
+                         (other, current) => (Other: other.Value, Current: current.Value)
                      ))
             {
-                t.Item2.CopyUserModificationsFromOtherCache(t.Item1);
+                pair.Current.CopyUserModificationsFromOtherCache(pair.Other);
             }
 
-            foreach (var t in otherSharedCache.cacheEntityReferenceProperties.Join(
+            foreach (var pair in otherSharedCache.cacheEntityReferenceProperties.Join(
                          this.cacheEntityReferenceProperties,
                          other => other.Key,
                          current => current.Key,
-                         (other, current) => (other.Value, current.Value)
+                         (other, current) => (Other: other.Value, Current: current.Value)
                      ))
             {
-                t.Item2.CopyUserModificationsFromOtherCache(t.Item1);
+                pair.Current.CopyUserModificationsFromOtherCache(pair.Other);
             }
         }
 
