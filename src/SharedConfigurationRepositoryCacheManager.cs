@@ -41,12 +41,12 @@ internal sealed class SharedConfigurationRepositoryCacheManager(IConfigurationAp
     {
         ObjectDisposedException.ThrowIf(disposed, this);
 
-        if (ObjectRepositoryCaches.TryGetValue(request.Version.Id, out IObjectRepositoryCache? factory) is false)
+        if (ObjectRepositoryCaches.TryGetValue(request.Version.Id, out IObjectRepositoryCache? cache) is false)
         {
             throw new InvalidOperationException("The cache should be warmed first before been accessed");
         }
 
-        return factory!;
+        return cache!;
     }
 
     public override ConfigurationRepositoryCacheWarmInfo Warm(ConfigurationRepositoryCacheWarmContext context)
@@ -87,9 +87,9 @@ internal sealed class SharedConfigurationRepositoryCacheManager(IConfigurationAp
 
         // Only defined users working in edition mode have layered changes to reset; for anyone
         // else, or for a version with no cache, this does nothing.
-        if (context.User?.IsDefined is true && context.User.AccessConfigurationInEdition && ObjectRepositoryCaches.TryGetValue(context.Version.Id, out IObjectRepositoryCache? factory))
+        if (context.User?.IsDefined is true && context.User.AccessConfigurationInEdition && ObjectRepositoryCaches.TryGetValue(context.Version.Id, out IObjectRepositoryCache? cache))
         {
-            factory!.ResetUserVersion(context.User);
+            cache!.ResetUserVersion(context.User);
         }
     }
 
