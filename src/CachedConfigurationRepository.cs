@@ -89,7 +89,7 @@ namespace FendaVia.Em2s
 		public IEntityBase[] Get(ObjectCriteria criteria)
 		{
 			var entities = inMemoryObjectRepositoryCache.Find(criteria, fromAutoConfiguration, user);
-			entityAdditionalInformationProvider?.CompleteAdditionalInformation((IConfigurationRepository)this, criteria, entities);
+			entityAdditionalInformationProvider?.CompleteAdditionalInformation(this, criteria, entities);
 
 			return entities;
 		}
